@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+
+namespace MoriaModLauncher
+{
+    /// <summary>
+    /// Declaration order fixes the underlying values, Info=0 through Detail=4.
+    /// </summary>
+    public enum LogLevel
+    {
+        Info,
+        Ok,
+        Warn,
+        Error,
+        Detail
+    }
+}
