@@ -250,9 +250,9 @@ namespace MoriaModLauncher
             // An apiBase that is neither a GitHub host nor accepted by SyncEngine.ApiBaseAllowed
             // gets no request.
             if (!UrlAllowed(api, true) && !SyncEngine.ApiBaseAllowed(baseApi)) return null;
-            // The GitHub request is skipped when there is no token. A base accepted only by
-            // SyncEngine.ApiBaseAllowed is still queried without one.
-            if (string.IsNullOrWhiteSpace(token) && UrlAllowed(api, true)) return null;
+            // The GitHub request is skipped when there is no token. A loopback base, accepted by
+            // SyncEngine.ApiBaseAllowed, is still queried without one.
+            if (string.IsNullOrWhiteSpace(token) && !SyncEngine.ApiBaseAllowed(baseApi)) return null;
             // The raw media type makes the contents API return the file body itself rather than
             // JSON metadata.
             return Parse(ReadString(api, token, HeadTimeoutMs, "application/vnd.github.raw+json"));
@@ -273,7 +273,7 @@ namespace MoriaModLauncher
         /// version header go only to the host of the first URL, so a redirect to another host never
         /// receives the token.
         /// </summary>
-        static HttpWebResponse Open(string url, string token, int timeout, string accept)
+        internal static HttpWebResponse Open(string url, string token, int timeout, string accept)
         {
             EnsureTls();
             string ghHost = new Uri(url).Host;
