@@ -7,8 +7,8 @@ namespace MoriaModLauncher
     {
         // The key is stored in shredded pieces that reassemble by plain
         // concatenation and are unmasked at runtime.
-        private static readonly string[] KeyPieces = new string[] { "<ENCODED_KEY_PART_1>", "<ENCODED_KEY_PART_2>" };
-        private static readonly string[] MaskPieces = new string[] { "<ENCODED_MASK_PART>" };
+        private static readonly string[] KeyPieces = new string[] { "", "" };
+        private static readonly string[] MaskPieces = new string[] { "" };
 
         public static string Get()
         {

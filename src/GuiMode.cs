@@ -44,6 +44,14 @@ namespace MoriaModLauncher
             if (s == null) throw new InvalidOperationException("Chybí vložený zdroj " + name);
             return s;
         }
+        /// <summary>
+        /// Kept out of Program.Main, so the command line starts where WPF is missing (Mono).
+        /// </summary>
+        public static void ShowInfo(string message)
+        {
+            try { WPFMessageBox.Show(message, "H-Launcher", MessageBoxButton.OK, MessageBoxImage.Information); }
+            catch { }
+        }
         public static int Run(GuiOptions o)
         {
             var app = new System.Windows.Application { ShutdownMode = ShutdownMode.OnMainWindowClose };

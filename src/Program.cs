@@ -131,13 +131,7 @@ namespace MoriaModLauncher
                     }
                     else
                     {
-                        try
-                        {
-                            System.Windows.MessageBox.Show(r.Message, "H-Launcher",
-                                System.Windows.MessageBoxButton.OK,
-                                System.Windows.MessageBoxImage.Information);
-                        }
-                        catch { }
+                        Gui.ShowInfo(r.Message);
                     }
                 }
             }
