@@ -1,0 +1,2 @@
+-- Sample mod script
+print("[SampleMod] loaded")
