@@ -125,9 +125,9 @@ Návratové kódy: 0 OK, 1 (--check) jsou změny, 2 hra běží, 3 chyba, 4 GitH
                 var m = e.FetchManifest();
                 var plan = e.BuildPlan(m);
                 PrintPlan(plan, e.LocalVersion());
-                // --check returns before the running-game test and before any change. Exit 1 means
-                // changes are pending.
-                if (check) return plan.Changes != 0 ? 1 : 0;
+                // --check returns before the running-game test and before any change; old leftovers
+                // are only reported. Exit 1 means changes are pending.
+                if (check) { e.AfterSync(m, false); return plan.Changes != 0 ? 1 : 0; }
                 if (Game.IsRunning() && !dry) { Console.WriteLine("Hra právě běží – zavři ji a spusť synchronizaci znovu. Nic jsem nezměnil."); return 2; }
                 if (plan.Changes == 0) Console.WriteLine("Vše je aktuální.");
                 else { e.Execute(plan); Console.WriteLine(dry ? "Zkouška hotová – nic se nezměnilo." : "HOTOVO – mody jsou ve verzi " + m.Version + "."); }

@@ -40,19 +40,25 @@ namespace MoriaModLauncher.Tests
             using (var sb = new Sandbox())
             {
                 sb.Publish("2026.12.01-1", Set(Pak, "pak v1", Lua, "lua v1"));
+                // A file of the old Nexus collection: reported by a check, cleaned by a sync.
+                string leftover = sb.InGame("Moria/Binaries/Win64/ue4ss/Mods/WeaponStats/enabled.txt");
+                Sandbox.Write(leftover, "1");
                 using (var api = new StandIn(sb.Data))
                 {
                     var before = Launcher.Run(sb, api, "--check");
                     Assert.Equal(1, before.Item1);
                     Assert.Contains("GitHub: verze 2026.12.01-1, lokálně: (zatím nic)", before.Item2);
                     Assert.Contains("Aktuální: 0  stáhnout: 2", before.Item2);
+                    Assert.Contains("Nalezen zbytek starého modu (Nexus)", before.Item2);
                     Assert.False(File.Exists(sb.InGame(Pak)));
+                    Assert.True(File.Exists(leftover));
 
                     Assert.Equal(0, Launcher.Run(sb, api, "--sync").Item1);
                     var after = Launcher.Run(sb, api, "--check");
                     Assert.Equal(0, after.Item1);
                     Assert.Contains("lokálně: 2026.12.01-1", after.Item2);
                     Assert.Contains("Aktuální: 2  stáhnout: 0", after.Item2);
+                    Assert.False(File.Exists(leftover));
                 }
             }
         }
