@@ -6,7 +6,8 @@ namespace MoriaModLauncher
     internal static class EmbeddedKey
     {
         // The key is stored in shredded pieces that reassemble by plain
-        // concatenation and are unmasked at runtime.
+        // concatenation and are unmasked at runtime. Empty here: a development build without
+        // an embedded token.
         private static readonly string[] KeyPieces = new string[] { "", "" };
         private static readonly string[] MaskPieces = new string[] { "" };
 
