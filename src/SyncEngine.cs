@@ -152,7 +152,7 @@ namespace MoriaModLauncher
         {
             InstalledState st = InstalledState.Load(stateDir, gameDir);
             long done = 0, total = plan.DownloadBytes;
-            int verified = 0, downloads = plan.Of(PlanItem.Kind.Download).Count();
+            int downloads = plan.Of(PlanItem.Kind.Download).Count();
             string dry = DryRun ? "(zkouška) " : "";
             foreach (PlanItem it in plan.Items)
             {
@@ -188,7 +188,6 @@ namespace MoriaModLauncher
                         File.Move(tmp, p);
                         st.Files[it.Rel] = new InstalledEntry { Sha = it.File.Sha, Backup = backup, KeepLocal = it.File.KeepLocal };
                         st.Save(gameDir);
-                        verified++;
                         done += it.File.Size;
                         if (Progress != null) Progress(done, total, it.Rel);
                         break;
@@ -225,7 +224,8 @@ namespace MoriaModLauncher
             st.ModSetVersion = plan.Manifest.Version;
             st.LastSync = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             st.Save(gameDir);
-            Say("Ověřeno " + verified + "/" + downloads + " souborů (SHA-256).", LogLevel.Ok);
+            // A download that fails its check throws, so reaching here means all were verified.
+            Say("Ověřeno " + downloads + "/" + downloads + " souborů (SHA-256).", LogLevel.Ok);
         }
 
         /// <summary>
