@@ -176,7 +176,7 @@ namespace MoriaModLauncher
             string v = "";
             // Any failure reading installed state leaves v empty, which is shown as nothing
             // installed.
-            try { if (Game.IsMoriaRoot(txtGame.Text.Trim())) v = InstalledState.Load(cfg.StateDir, txtGame.Text.Trim().TrimEnd('\\')).ModSetVersion; } catch { }
+            try { if (Game.IsMoriaRoot(txtGame.Text.Trim().Trim('"'))) v = InstalledState.Load(cfg.StateDir, txtGame.Text.Trim().Trim('"').TrimEnd('\\')).ModSetVersion; } catch { }
             txtLocal.Text = "Tvoje instalace: " + (v == "" ? "launcher zatím nic neinstaloval" : "verze " + v);
             if (plan == null)
             {
@@ -219,7 +219,7 @@ namespace MoriaModLauncher
         {
             // Demo mode shows fixed sample data. RunWork, AskUninstall and RunUninstall return
             // early while demo is set, and SaveGameDir accepts any folder.
-            if (opt.Demo != null) { demo = true; ApplyDemo(opt.Demo); ScheduleShot(700); return; }
+            if (opt.Demo != null) { demo = true; ApplyDemo(opt.Demo); if (shotPending) ScheduleShot(700); return; }
 
             Log("H-Launcher 2.4.1  |  zdroj modů: GitHub", LogLevel.Info);
 
@@ -295,7 +295,7 @@ namespace MoriaModLauncher
         {
             if (!SaveGameDir(true)) return;
             if (Game.IsRunning()) { Log("Hra už běží.", LogLevel.Warn); return; }
-            try { Log(Game.Launch(txtGame.Text.Trim().TrimEnd('\\')), LogLevel.Info); }
+            try { Log(Game.Launch(txtGame.Text.Trim().Trim('"').TrimEnd('\\')), LogLevel.Info); }
             catch (Exception ex) { Log(ex.Message, LogLevel.Error); }
         }
 
@@ -457,6 +457,7 @@ namespace MoriaModLauncher
             string game = txtGame.Text.Trim().Trim('"').TrimEnd('\\');
             SetBusy(true);
             Progress(0, 0, "");
+            bar.Value = 0; txtPct.Text = "";
 
             Dispatcher disp = Window.Dispatcher;
             Action<string, LogLevel> tlog = (m, l) => disp.BeginInvoke(new Action(() => Log(m, l)));
