@@ -441,13 +441,15 @@ namespace MoriaModLauncher
 
         /// <summary>
         /// Adds quotes only when there is a space, tab or quote, with embedded quotes
-        /// backslash-escaped: a"b c becomes "a\"b c".
+        /// backslash-escaped: a"b c becomes "a\"b c". Backslashes before a quote or at the end
+        /// are doubled, so C:\a b\ becomes "C:\a b\\" and does not escape the closing quote.
         /// </summary>
         public static string QuoteArg(string a)
         {
             if (string.IsNullOrEmpty(a)) return "\"\"";
             if (a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return a;
-            return "\"" + a.Replace("\"", "\\\"") + "\"";
+            string s = System.Text.RegularExpressions.Regex.Replace(a, @"(\\*)""", @"$1$1\""");
+            return "\"" + System.Text.RegularExpressions.Regex.Replace(s, @"(\\+)$", "$1$1") + "\"";
         }
 
         /// <summary>
