@@ -9,7 +9,7 @@ namespace MoriaModLauncher
         static void Usage()
         {
             Console.WriteLine(
-@"H-Launcher 2.4.1
+"H-Launcher " + Consts.Version + @"
 Bez parametrů se otevře okno. Mody se stahují ze soukromého GitHub repozitáře (vestavěný token jen pro čtení).
 Příkazová řádka:
   --check                 jen zjistit stav (nic nemění)
@@ -104,7 +104,7 @@ Návratové kódy: 0 OK, 1 (--check) jsou změny, 2 hra běží, 3 chyba, 4 GitH
                     if (p / 10 != lastPct / 10) { lastPct = p; Console.WriteLine("  … " + p + " %"); }
                 }
             };
-            Console.WriteLine("H-Launcher 2.4.1   hra: " + game);
+            Console.WriteLine("H-Launcher " + Consts.Version + "   hra: " + game);
             try
             {
                 if (uninstall)

@@ -85,7 +85,7 @@ namespace MoriaModLauncher
             bar = F<ProgressBar>("Bar");
             logBox = F<RichTextBox>("LogBox");
 
-            F<TextBlock>("TxtVersion").Text = "verze 2.4.1";
+            F<TextBlock>("TxtVersion").Text = "verze " + Consts.Version;
 
             // Icons are cosmetic; any failure loading them is ignored.
             try
@@ -221,7 +221,7 @@ namespace MoriaModLauncher
             // early while demo is set, and SaveGameDir accepts any folder.
             if (opt.Demo != null) { demo = true; ApplyDemo(opt.Demo); if (shotPending) ScheduleShot(700); return; }
 
-            Log("H-Launcher 2.4.1  |  zdroj modů: GitHub", LogLevel.Info);
+            Log("H-Launcher " + Consts.Version + "  |  zdroj modů: GitHub", LogLevel.Info);
 
             if (opt.Game != null) txtGame.Text = opt.Game;
             else if (Game.IsMoriaRoot(cfg.GameDir)) txtGame.Text = cfg.GameDir;
@@ -527,7 +527,7 @@ namespace MoriaModLauncher
             w.Dispatcher.Invoke(new Action(delegate { }));
             txtGame.Text = "D:\\Games\\ReturnToMoria";
             txtServer.Text = "GitHub: sada modů verze 2026.12.05-1  (84 souborů, 61,3 MB)";
-            Log("H-Launcher 2.4.1  |  zdroj modů: GitHub", LogLevel.Info);
+            Log("H-Launcher " + Consts.Version + "  |  zdroj modů: GitHub", LogLevel.Info);
             Log("Hra nalezena: D:\\Games\\ReturnToMoria  (Epic)", LogLevel.Ok);
             switch (kind)
             {

@@ -55,7 +55,7 @@ namespace MoriaModLauncher
         {
             string env = Environment.GetEnvironmentVariable("HLAUNCHER_FAKE_VERSION");
             if (!string.IsNullOrWhiteSpace(env)) return env.Trim();
-            return "2.4.1";
+            return Consts.Version;
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace MoriaModLauncher
                 return Parse(ReadString(url, token, HeadTimeoutMs, "application/json"));
             }
 
-            string baseApi = string.IsNullOrWhiteSpace(apiBase) ? "https://api.github.com" : apiBase.TrimEnd('/');
+            string baseApi = string.IsNullOrWhiteSpace(apiBase) ? Consts.ApiBase : apiBase.TrimEnd('/');
             string api = baseApi + "/repos/example-owner/example-modpack/contents/" + RepoPath
                        + "?ref=" + Uri.EscapeDataString("main");
             // An apiBase that is neither a GitHub host nor accepted by SyncEngine.ApiBaseAllowed
@@ -284,7 +284,7 @@ namespace MoriaModLauncher
                 req.Timeout = timeout;
                 req.ReadWriteTimeout = timeout;
                 req.AllowAutoRedirect = false;
-                req.UserAgent = "H-Launcher/2.4.1";
+                req.UserAgent = "H-Launcher/" + Consts.Version;
                 // Decompression is off so that ContentLength and the bytes written are the bytes
                 // that get compared with the manifest size and hash.
                 req.AutomaticDecompression = DecompressionMethods.None;
@@ -362,7 +362,7 @@ namespace MoriaModLauncher
                         total += n;
                         // The 512 MiB cap (536,870,912 bytes) applies even when expectedSize is
                         // unset. When this method throws, a partial file stays at dest.
-                        if (total > 512L * 1024 * 1024) throw new InvalidOperationException("soubor je moc velký");
+                        if (total > Consts.MaxFile) throw new InvalidOperationException("soubor je moc velký");
                     }
                     if (expectedSize > 0 && total != expectedSize)
                         throw new InvalidOperationException("velikost nesedí");
@@ -383,7 +383,7 @@ namespace MoriaModLauncher
                 if (UrlAllowed(info.Url, false) || File.Exists(info.Url)) return info.Url;
                 return null;
             }
-            string baseApi = string.IsNullOrWhiteSpace(apiBase) ? "https://api.github.com" : apiBase.TrimEnd('/');
+            string baseApi = string.IsNullOrWhiteSpace(apiBase) ? Consts.ApiBase : apiBase.TrimEnd('/');
             string api = string.IsNullOrEmpty(info.DownloadApi)
                        ? baseApi + "/repos/example-owner/example-modpack/releases/tags/" + info.Tag
                        : info.DownloadApi;
