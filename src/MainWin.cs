@@ -252,7 +252,7 @@ namespace MoriaModLauncher
                     + " – používám první, jinou vyber přes Procházet…", LogLevel.Warn);
             txtGame.Text = pick.Root;
             SaveGameDir(verbose);
-            Log("Hra nalezena: " + (pick == null ? null : pick.ToString()), LogLevel.Ok);
+            Log("Hra nalezena: " + pick, LogLevel.Ok);
         }
 
         private void BrowseGame()
@@ -523,8 +523,7 @@ namespace MoriaModLauncher
 
         private void ApplyDemo(string kind)
         {
-            var w = Window;
-            w.Dispatcher.Invoke(new Action(delegate { }));
+            Window.Dispatcher.Invoke(new Action(delegate { }));
             txtGame.Text = "D:\\Games\\ReturnToMoria";
             txtServer.Text = "GitHub: sada modů verze 2026.12.05-1  (84 souborů, 61,3 MB)";
             Log("H-Launcher " + Consts.Version + "  |  zdroj modů: GitHub", LogLevel.Info);

@@ -294,9 +294,7 @@ namespace MoriaModLauncher
                     if (!string.IsNullOrEmpty(token)) req.Headers["Authorization"] = "Bearer " + token;
                     req.Headers["X-GitHub-Api-Version"] = "2022-11-28";
                 }
-                HttpWebResponse resp;
-                try { resp = (HttpWebResponse)req.GetResponse(); }
-                catch (WebException e) when (e.Response is HttpWebResponse) { throw; }
+                HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
 
                 int code = (int)resp.StatusCode;
                 string loc = resp.Headers["Location"];
