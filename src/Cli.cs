@@ -94,7 +94,7 @@ Návratové kódy: 0 OK, 1 (--check) jsou změny, 2 hra běží, 3 chyba, 4 GitH
             Func<SyncEngine> engine = () => new SyncEngine(token, game, cfg.StateDir, backupDir ?? cfg.EffectiveBackupDir(), apiBase)
             {
                 DryRun = dry,
-                Log = (m, l2) => Console.WriteLine(m),
+                Log = (m, l) => Console.WriteLine(m),
                 Progress = (d, t, f) =>
                 {
                     // A zero total counts as 100 %. For example, d=37 and t=100 give 37. A line

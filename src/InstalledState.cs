@@ -109,12 +109,12 @@ namespace MoriaModLauncher {
             if (d.TryGetValue("components", out comps)) { object[] arr = comps as object[]; if (arr != null) foreach (Dictionary<string, object> c in arr.OfType<Dictionary<string, object>>()) m.Components.Add(new ModComponent { Id = Json.Str(c, "id"), Name = Json.Str(c, "name"), HostOnly = Json.Bool(c, "hostOnly"), Published = Json.Bool(c, "published") }); }
             object fs;
             if (!d.TryGetValue("files", out fs) || !(fs is object[])) throw new Exception("Manifest neobsahuje soubory.");
-            object[] arr2 = (object[])fs;
+            object[] items = (object[])fs;
             // The 2000 limit counts every array item, including non-objects that are later
             // skipped.
-            if (arr2.Length > 2000) throw new Exception("Manifest obsahuje příliš mnoho souborů.");
+            if (items.Length > 2000) throw new Exception("Manifest obsahuje příliš mnoho souborů.");
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (Dictionary<string, object> f in arr2.OfType<Dictionary<string, object>>()) {
+            foreach (Dictionary<string, object> f in items.OfType<Dictionary<string, object>>()) {
                 // The hash is lowercased before validation, so uppercase hex is accepted. A
                 // missing or non-numeric size becomes -1 and fails the size check.
                 ModFile mf = new ModFile { Path = Json.Str(f, "path"), Size = Json.Long(f, "size"), Sha = Json.Str(f, "sha256").ToLowerInvariant(), Component = Json.Str(f, "component"), HostOnly = Json.Bool(f, "hostOnly"), KeepLocal = Json.Bool(f, "keepLocal") };
@@ -209,7 +209,7 @@ namespace MoriaModLauncher {
                 // A manifest qualifies if "Moria" appears anywhere in its text. The numeric id
                 // from the file name forms the steam URI, and the game folder is
                 // steamapps\common\<installdir>.
-                foreach (string lib in libs) { string sa = Path.Combine(lib, "steamapps"); if (!Directory.Exists(sa)) continue; foreach (string acf in Directory.GetFiles(sa, "appmanifest_*.acf")) { try { string t = File.ReadAllText(acf); if (t.IndexOf("Moria", StringComparison.OrdinalIgnoreCase) < 0) continue; string id = System.Text.RegularExpressions.Regex.Match(Path.GetFileName(acf), @"appmanifest_(\d+)\.acf").Groups[1].Value; var m2 = System.Text.RegularExpressions.Regex.Match(t, @"""installdir""\s+""([^""]+)"""); if (m2.Success && id != "") Add(found, Path.Combine(sa, "common", m2.Groups[1].Value), "Steam", "steam://rungameid/" + id); } catch { } } }
+                foreach (string lib in libs) { string sa = Path.Combine(lib, "steamapps"); if (!Directory.Exists(sa)) continue; foreach (string acf in Directory.GetFiles(sa, "appmanifest_*.acf")) { try { string t = File.ReadAllText(acf); if (t.IndexOf("Moria", StringComparison.OrdinalIgnoreCase) < 0) continue; string id = System.Text.RegularExpressions.Regex.Match(Path.GetFileName(acf), @"appmanifest_(\d+)\.acf").Groups[1].Value; var dirMatch = System.Text.RegularExpressions.Regex.Match(t, @"""installdir""\s+""([^""]+)"""); if (dirMatch.Success && id != "") Add(found, Path.Combine(sa, "common", dirMatch.Groups[1].Value), "Steam", "steam://rungameid/" + id); } catch { } } }
             } catch { }
             // Fixed guesses are added only if they look like a game root, and they have no launch
             // URI.
